@@ -46,9 +46,9 @@ namespace TelroNo
             //--------------------------------------
             // ENSURE WEB.CONFIG IS V/RW
             //--------------------------------------
-            FileInfo fileInfo = new FileInfo(webConfig);
             try
             {
+                FileInfo fileInfo = new FileInfo(webConfig);
                 // Setting Normal replaces all attributes, clearing read-only along with flags such
                 // as hidden.
                 if (fileInfo.IsReadOnly)
@@ -79,8 +79,8 @@ namespace TelroNo
                 // Without this prefix XPath cannot match elements in the default namespace; a file
                 // lacking it yields null, so the next lookup throws.
                 xmlNSMgr.AddNamespace("x", "http://schemas.microsoft.com/.NetConfiguration/v2.0");
-                connectionStrings = xmlDoc.SelectSingleNode("//x:connectionStrings", xmlNSMgr);
-                connectionString = connectionStrings.SelectSingleNode("//x:add[@name='" + sConnectionStringName + "']", xmlNSMgr);
+                connectionStrings = xmlDoc.SelectSingleNode("/x:configuration/x:connectionStrings", xmlNSMgr);
+                connectionString = connectionStrings.SelectSingleNode("x:add[@name='" + sConnectionStringName + "']", xmlNSMgr);
                 string sConnectionString = connectionString.Attributes["connectionString"].Value;
                 connectionString.Attributes["connectionString"].Value = sConnectionStringNew;
             }
@@ -93,11 +93,12 @@ namespace TelroNo
             //--------------------------------------
             // SAVE  
             //--------------------------------------
-            XmlTextWriter xmlWriter = new XmlTextWriter(webConfig, null);
-            // The whole document is rewritten, so the original layout becomes indented output.
-            xmlWriter.Formatting = Formatting.Indented;
             try
             {
+                // Disposed when the block ends, so the file is released even when writing fails.
+                using XmlTextWriter xmlWriter = new XmlTextWriter(webConfig, null);
+                // The whole document is rewritten, so the original layout becomes indented output.
+                xmlWriter.Formatting = Formatting.Indented;
                 xmlDoc.WriteTo(xmlWriter);
                 xmlWriter.Flush();
                 xmlWriter.Close();
@@ -108,7 +109,6 @@ namespace TelroNo
                 return false;
             }
 
-            xmlWriter = null;
             xmlDoc = null; 
 
             return true;

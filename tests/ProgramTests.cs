@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Xml;
@@ -57,14 +58,34 @@ namespace TelroNo.Tests
             Assert.Equal(ConnectionString(before, "Reports"), ConnectionString(after, "Reports"));
         }
 
+        // Sets or clears the immutable flag, which denies writing the file even to root.
+        static void Chattr(string flag, string file) => Process.Start("chattr", new[] { flag, file }).WaitForExit();
+
         [Fact]
-        public void LeavesFileAloneWhenMissingOrWithoutNamespace()
+        public void LeavesFileAloneWhenItCannotBeUpdated()
         {
             string missing = Path.Combine(dir, "missing.config");
             var (code, output) = Run("-web.config", missing, "x");
             Assert.Equal(0, code);
             Assert.Contains("Web.Config not updated", output);
             Assert.False(File.Exists(missing));
+
+            (code, output) = Run("-web.config", "", "x");
+            Assert.Contains("Web.Config not updated", output);
+
+            string locked = Path.Combine(dir, "locked.config");
+            File.Copy("web.config", locked);
+            Chattr("+i", locked);
+            try
+            {
+                (code, output) = Run("-web.config", locked, "x");
+            }
+            finally
+            {
+                Chattr("-i", locked);
+            }
+            Assert.Contains("Web.Config not updated", output);
+            Assert.Equal(File.ReadAllText("web.config"), File.ReadAllText(locked));
 
             string plain = Path.Combine(dir, "plain.config");
             string text = File.ReadAllText("web.config").Replace(" xmlns=\"" + Ns + "\"", "");
