@@ -81,7 +81,6 @@ namespace TelroNo
                 xmlNSMgr.AddNamespace("x", "http://schemas.microsoft.com/.NetConfiguration/v2.0");
                 connectionStrings = xmlDoc.SelectSingleNode("/x:configuration/x:connectionStrings", xmlNSMgr);
                 connectionString = connectionStrings.SelectSingleNode("x:add[@name='" + sConnectionStringName + "']", xmlNSMgr);
-                string sConnectionString = connectionString.Attributes["connectionString"].Value;
                 connectionString.Attributes["connectionString"].Value = sConnectionStringNew;
             }
             catch (Exception ex)
